@@ -452,7 +452,7 @@ namespace NetworkRepairCore
 
                 bool isOSVista = m_QBConn.IsOSVista();
 
-                if (UpdateStatusMessage(FOLDER_SHARE)) return ret;
+                if (UpdateStatusMessage(FOLDER_SHARE)) return (int)ret;
                 ret = NetworkFolderShareSettings.ShareFolder(folderPath, shareName, SHARE_DESCRIPTION, isOSVista, true);
             }
             catch (Exception e)
