@@ -302,9 +302,9 @@ namespace NetworkRepairCore
 					// a callback and cancellation was requested; the partially filled status is
 					// returned as it stands.
 					if (UpdateStatusMessage(STOP_QBCFMONITOR)) return m_ConnStatus;
-					// The monitor service is stopped before the database and port probes, so the
-					// results below reflect the service state after this stop.
-					m_QBConn.StopService("QBCFMonitorService");
+					// On a workstation the monitor service is stopped before the database and port
+					// probes; a hosting server keeps it running for the port finder probe below.
+					if (IsWorkStation()) m_QBConn.StopService("QBCFMonitorService");
 
 					if (m_ServerUtilityManagerCall == false)
 					{
@@ -722,7 +722,7 @@ namespace NetworkRepairCore
 						{
 							// "\\\\srv\\share\\f.qbw" gives unc[0] = "srv". For an IP literal no
 							// DNS lookup is done, ipHostEntry stays null and the IP becomes
-							// HostName.
+							// HostName and IPAddress.
 							string[] unc = FileFullName.Substring(2).Split(new char[]{'\\'});
 							IPHostEntry ipHostEntry = null;
 							IPAddress ipAddr;
@@ -753,6 +753,7 @@ namespace NetworkRepairCore
 							else // reverse DNS did not work use the IP address as HostName
 							{
 								this.HostName = ipAddr.ToString();
+								this.IPAddress = this.HostName;
 							}
 						}
 						catch (Exception)

@@ -49,9 +49,9 @@ namespace NetworkRepairCore.Tests
             Assert.True(status.FileDirWritable);
             Assert.True(status.HostingMode);
             Assert.True(status.DBServiceReachable);
-            // The check stops the monitor before it probes the port finder.
-            Assert.Contains("STOPPED", Run("sc query QBCFMonitorService"));
-            Assert.Equal(ConnectivityStatus.Red, status.PortFinderService);
+            // On a hosting server the check leaves the monitor running.
+            Assert.Contains("RUNNING", Run("sc query QBCFMonitorService"));
+            Assert.Equal(ConnectivityStatus.Green, status.PortFinderService);
             Assert.Equal(ConnectivityStatus.Red, status.Result);
 
             AddRule("QBDBMgrN", 10180);
@@ -185,21 +185,27 @@ namespace NetworkRepairCore.Tests
         }
 
         [Fact]
-        public void CompanyFileOnAMappedDriveBecomesUnc()
+        public void CompanyFileOnAMappedDriveIsCheckedOnItsServer()
         {
+            Run("sc start QBCFMonitorService");
             using (RegistryKey drive = Registry.CurrentUser.CreateSubKey(@"Network\Q"))
             {
-                drive.SetValue("RemotePath", @"\\localhost\share");
+                drive.SetValue("RemotePath", @"\\127.0.0.1\share");
             }
             try
             {
+                // The check runs in the installed program's folder, where Mono reads the UNC path as a file name.
+                File.WriteAllText(Path.Combine(StubsDir, @"\\127.0.0.1\share\Data\company.qbw"), "");
                 NetworkRepair repair = NewRepair(@"Q:\Data\company.qbw");
-                repair.CheckNetworkAccessToFile();
-                Assert.Equal(@"\\localhost\share\Data\company.qbw", repair.FileFullName);
+                NetworkConnectivityStatus status = repair.CheckNetworkAccessToFile();
+                Assert.Equal(@"\\127.0.0.1\share\Data\company.qbw", repair.FileFullName);
+                Assert.Equal("127.0.0.1", repair.IPAddress);
+                Assert.Equal(ConnectivityStatus.Green, status.PortFinderService);
             }
             finally
             {
                 Registry.CurrentUser.DeleteSubKeyTree(@"Network\Q");
+                File.Delete(Path.Combine(StubsDir, @"\\127.0.0.1\share\Data\company.qbw"));
             }
         }
     }
