@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -28,19 +29,30 @@ namespace NetworkRepairCore.Tests
                 NWCFFinder finder = new NWCFFinder(root, NWCFFinder.qbFileTypes, true);
                 List<string> folders = new List<string>();
                 finder.ScannerFolderChange += (sender, folder) => folders.Add(folder);
-                finder.StartScanning();
-                while (finder.ScanAlive())
+                Action scan = () =>
                 {
-                    Thread.Sleep(50);
-                }
+                    finder.StartScanning();
+                    while (finder.ScanAlive())
+                    {
+                        Thread.Sleep(50);
+                    }
+                };
+                scan();
 
                 string a = Path.Combine(root, "a.qbw"), b = Path.Combine(sub, "b.qba");
                 Assert.Equal(new[] { root, sub }, folders);
                 Assert.Equal(new object[] { a, b }, finder.GetQBAlteredFiles().ToArray());
-                Assert.Contains("FilePath=" + a + "\r\n", File.ReadAllText(a + ".nd"));
-                Assert.Contains("FilePath=" + b + "\r\n", File.ReadAllText(b + ".nd"));
-                Assert.False(File.Exists(Path.Combine(hidden, "c.qbw.nd")));
+                Assert.Contains("FilePath=" + a + "\r\n", File.ReadAllText(a + NWCFFinder.kNDFileExt));
+                Assert.Contains("FilePath=" + b + "\r\n", File.ReadAllText(b + NWCFFinder.kNDFileExt));
+                Assert.False(File.Exists(Path.Combine(hidden, "c.qbw" + NWCFFinder.kNDFileExt)));
                 Assert.Equal("666 777 644", Run("stat -c %a " + a + " " + root + " " + Path.Combine(root, "notes.txt")).Replace("\n", " ").Trim());
+
+                // A finished scan can be started again, and finds the folder's new files.
+                File.WriteAllText(Path.Combine(root, "d.qbw"), "");
+                scan();
+                Assert.True(File.Exists(Path.Combine(root, "d.qbw" + NWCFFinder.kNDFileExt)));
+                Assert.Equal(NWCFFinder.cfReturnCodes.InvalidDirectory,
+                    finder.FindFiles(Path.Combine(root, "missing"), NWCFFinder.qbFileTypes, true));
             }
             finally
             {

@@ -126,6 +126,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
             if (Path.GetPathRoot(baseDirectory) == baseDirectory || (Directory.Exists(baseDirectory) && ((tempdir.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)))
             {
                 OnFolderChange(baseDirectory);
+                retcode = cfReturnCodes.Success;
 
                 foreach (string fileType in fileTypes)
                 {
@@ -139,7 +140,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
                         {
                             if (cfReturnCodes.Success == CreateNdFile(companyFileName))
                             {
-                                _ndFileList.Add(companyFileName + ".nd");
+                                _ndFileList.Add(companyFileName + kNDFileExt);
                             }
                             _qbFileList.Add(companyFileName);
                             SetCompanyFilePermission(companyFileName);
@@ -185,7 +186,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
                     }
                 }
             }
-            else if ((tempdir.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
+            else if (!tempdir.Exists || (tempdir.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
             {
                 retcode = cfReturnCodes.InvalidDirectory;
             }
@@ -198,6 +199,9 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
             if (false == _scanThread.IsAlive)
             {
                 _ContinueScanning = true;
+                // A thread runs once: a finished scan gets a new one.
+                _scanThread = new Thread(new ThreadStart(this.FindThreadProc));
+                _scanThread.Name = "Scanner Thread";
                 _scanThread.Priority = ThreadPriority.Highest;
                 _scanThread.Start();
             }
@@ -222,11 +226,10 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
         {
             string fullQb = theCompanyFileName;
             cfReturnCodes ret = cfReturnCodes.GeneralFailure;
-            string fullNdFileName = fullQb + ".nd";
+            string fullNdFileName = fullQb + kNDFileExt;
             if (!File.Exists(fullNdFileName))
             {
-                CreateNewNDFile(fullNdFileName, theCompanyFileName);
-                ret = cfReturnCodes.NdFileHasProblem;
+                ret = CreateNewNDFile(fullNdFileName, theCompanyFileName);
             }
             else
             {
@@ -447,6 +450,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 
                         QBDataServiceUserList.Add(QBDataServiceUser);
                     }
+                    QBVersionRegKey.Close();
                 }
             }
             catch (Exception ex)
