@@ -140,11 +140,10 @@ namespace NetworkRepairCore
                     Logger.WriteToFileInfo("Successfully Shared the Folder "+folderPath);
                     Logger.WriteToLog("setting required special permissions for windows7 and Vista");
                     // Grants Special Folder Permissins for Share Folder for Win 7 & Vista
-                    if (bWin7_Vista && SpecialPermissionsForVistaAndHigherVersions(folderPath, ShareName, desForShareFodler))
+                    if (!bWin7_Vista || SpecialPermissionsForVistaAndHigherVersions(folderPath, ShareName, desForShareFodler))
                     {
                         ret = SharingFolderErr.Success;
                     }
-                    ret = SharingFolderErr.Success;
                 }
                 else
                 {
@@ -176,7 +175,7 @@ namespace NetworkRepairCore
                 foreach (ManagementBaseObject objShare in objCheckFolderIsShared.Get() )
                 {
                     // Win32 object has Path property and has full path of shared folder.
-                    if (objShare["Path"].ToString().Equals(folderPath, StringComparison.CurrentCultureIgnoreCase))
+                    if (folderPath.Equals(objShare["Path"] as string, StringComparison.CurrentCultureIgnoreCase))
                     {
                         return true;
                     }
@@ -184,7 +183,7 @@ namespace NetworkRepairCore
             }
             catch (Exception ex)
             {
-                Logger.WriteToLog("Exception in checking IsFolderShared()");
+                Logger.WriteToLog("Exception in checking IsFolderShared() " + ex.ToString());
             }
 
             return false;
@@ -210,14 +209,14 @@ namespace NetworkRepairCore
                 string folderPath = sDirectory.Substring(0, iPosIndex);//full qb folder path
 
                 DirectoryInfo dirInfo = new DirectoryInfo(folderPath);
-                AuthorizationRuleCollection dirAcl = dirInfo.GetAccessControl(AccessControlSections.All).GetAccessRules(true, true, typeof(NTAccount));
+                AuthorizationRuleCollection dirAcl = dirInfo.GetAccessControl(AccessControlSections.All).GetAccessRules(true, true, typeof(SecurityIdentifier));
 
                 if (IsFolderShared(folderPath))
                 {
                     foreach (FileSystemAccessRule rule in dirAcl)
                     {
                         bRetVal = true;
-                        if (rule.IdentityReference.Value.Equals("EveryOne", StringComparison.CurrentCultureIgnoreCase))
+                        if (rule.IdentityReference.Equals(new SecurityIdentifier(WellKnownSidType.WorldSid, null)))
                         {
                             if (((int)(rule.FileSystemRights) & 2032127) > 0)
                             {
@@ -249,7 +248,7 @@ namespace NetworkRepairCore
         /// <returns></returns>
         public static bool SpecialPermissionsForVistaAndHigherVersions(string folderPath, string ShareName, string desForShare)
         {
-            SecurityIdentifier EveryoneSID = (SecurityIdentifier)(new NTAccount("Everyone")).Translate(typeof(SecurityIdentifier));
+            SecurityIdentifier EveryoneSID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             byte[] EveryoneSIDBytes = new byte[EveryoneSID.BinaryLength];
             EveryoneSID.GetBinaryForm(EveryoneSIDBytes, 0);
 
