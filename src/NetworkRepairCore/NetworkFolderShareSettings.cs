@@ -3,8 +3,6 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Management;
-using System.Collections.Generic;
-using System.Linq;
 using Utilities;
 
 namespace NetworkRepairCore
@@ -49,9 +47,9 @@ namespace NetworkRepairCore
         /// http://msdn.microsoft.com/en-us/library/windows/desktop/aa394063(v=vs.85).aspx#Read
         /// http://www.microsoft.com/downloadS/details.aspx?familyid=3aae6d51-68f4-4315-b503-b9c5c9103255&displaylang=en
         /// </summary>
-        /// <param name="FolderPath">Folder pat which needs to be shared</param>
+        /// <param name="folderPath">Folder pat which needs to be shared</param>
         /// <param name="ShareName">Name which need to share</param>
-        /// <param name="DesForSharefOlder">description for the nname</param>
+        /// <param name="desForShareFodler">description for the nname</param>
         /// <returns>returns success as true and failure as else</returns>
         public static SharingFolderErr ShareFolder(string folderPath, string ShareName, string desForShareFodler, bool bWin7_Vista,bool bEveryOne)
         {
@@ -169,9 +167,7 @@ namespace NetworkRepairCore
             try
             {
 
-                List<string> pathList = new List<string>();
                 ManagementObjectSearcher objCheckFolderIsShared = new ManagementObjectSearcher("select * from win32_share");
-                new ManagementClass("Win32_Share");
                 foreach (ManagementBaseObject objShare in objCheckFolderIsShared.Get() )
                 {
                     // Win32 object has Path property and has full path of shared folder.
@@ -218,7 +214,7 @@ namespace NetworkRepairCore
                         bRetVal = true;
                         if (rule.IdentityReference.Equals(new SecurityIdentifier(WellKnownSidType.WorldSid, null)))
                         {
-                            if (((int)(rule.FileSystemRights) & 2032127) > 0)
+                            if ((rule.FileSystemRights & FileSystemRights.FullControl) != 0)
                             {
                                 IsEveryOneShareAccess = true;
                                 break;
@@ -259,14 +255,14 @@ namespace NetworkRepairCore
 
             //Create ACE(Access Control Entry)
             ManagementObject ACE = new ManagementClass(new ManagementPath("Win32_Ace"), null);
-            ACE["AccessMask"] = 2032127;              //full control
+            ACE["AccessMask"] = (int)FileSystemRights.FullControl;
             ACE["AceFlags"] = AceFlags.ObjectInherit | AceFlags.ContainerInherit;
             ACE["AceType"] = AceType.AccessAllowed;
             ACE["Trustee"] = Trustee;
 
             //Create the security descriptor with the above ACE 
             ManagementObject SecurityDescriptor = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"), null);
-            SecurityDescriptor["ControlFlags"] = 4;
+            SecurityDescriptor["ControlFlags"] = (int)ControlFlags.DiscretionaryAclPresent;
             SecurityDescriptor["DACL"] = new object[] { ACE };
 
             //Setting the new security descriptor to the share(folder)
@@ -320,7 +316,7 @@ namespace NetworkRepairCore
         /// This function sets the  access control to the specified folder with  World security permission to the given folder path
         /// This function grants Everyone permission with full control
         /// </summary>
-        /// <param name="filePath">File path which need to have everyone acess permissions</param>
+        /// <param name="folderPath">Folder path which need to have everyone acess permissions</param>
         /// <returns></returns>
         public static bool SetAccessControl4Fodler(String folderPath)
         {
