@@ -224,9 +224,8 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 
         public cfReturnCodes CreateNdFile(string theCompanyFileName)
         {
-            string fullQb = theCompanyFileName;
             cfReturnCodes ret = cfReturnCodes.GeneralFailure;
-            string fullNdFileName = fullQb + kNDFileExt;
+            string fullNdFileName = theCompanyFileName + kNDFileExt;
             if (!File.Exists(fullNdFileName))
             {
                 ret = CreateNewNDFile(fullNdFileName, theCompanyFileName);
@@ -241,9 +240,8 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 
         public cfReturnCodes CreateNdFile(string theCompanyFileName, bool needNotification)
         {
-            string fullQb = theCompanyFileName;
             cfReturnCodes ret = cfReturnCodes.GeneralFailure;
-            string fullNdFileName = fullQb + kNDFileExt;
+            string fullNdFileName = theCompanyFileName + kNDFileExt;
             if (!File.Exists(fullNdFileName))
             {
                 ret = CreateNewNDFile(fullNdFileName, theCompanyFileName);
@@ -266,9 +264,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
         public cfReturnCodes ReWriteNDFileWithNotification(string theCompanyFileName, bool shouldFixProblem)
         {
             cfReturnCodes ret = cfReturnCodes.Success;
-            string fullQb = theCompanyFileName;
-            string fullNdFileName = fullQb;
-            fullNdFileName += kNDFileExt;
+            string fullNdFileName = theCompanyFileName + kNDFileExt;
 
             ArrayList contents = new ArrayList();
 
@@ -296,12 +292,9 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
                 using (FileStream fs = new FileStream(fullNdFileName, FileMode.Truncate, FileAccess.Write, FileShare.Read, 8, false))
                 {
                     byte[] newLine = null;
-                    Byte[] txtBuffer = new UTF8Encoding(true).GetBytes("This is to test the OpenWrite method.");
-                    int totalWrite = 0;
 
-                    foreach (object o in contents)
+                    foreach (string line in contents)
                     {
-                        string line = (string)o;
                         string[] items = line.Split('=');
 
                         if (1 < items.Length)
@@ -344,7 +337,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
                         {
                             newLine = new UTF8Encoding(true).GetBytes(line + "\r\n");
                         }
-                        fs.Write(newLine, 0, newLine.Length); totalWrite += newLine.Length;
+                        fs.Write(newLine, 0, newLine.Length);
                     }
                 }
             }
@@ -439,9 +432,9 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
                     foreach (string QBVersion in QBVersions)
                     {
                         string QBDataServiceUser = "";
-                        if (Convert.ToInt32(QBVersion.ToString()) != DENALI_DBMGR_VERSION)
+                        if (Convert.ToInt32(QBVersion) != DENALI_DBMGR_VERSION)
                         {
-                            QBDataServiceUser = String.Format(QB_DATASERVICE_USER, QBVersion.ToString());
+                            QBDataServiceUser = String.Format(QB_DATASERVICE_USER, QBVersion);
                         }
                         else
                         {
@@ -524,9 +517,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
 
         private void ReWriteNdFile(string fileName)
         {
-            string fullQb = fileName;
-            string fullNdFileName = fullQb;
-            fullNdFileName += kNDFileExt;
+            string fullNdFileName = fileName + kNDFileExt;
 
             ArrayList contents = new ArrayList();
 
@@ -546,12 +537,9 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
                 using (FileStream fs = new FileStream(fullNdFileName, FileMode.Truncate, FileAccess.Write, FileShare.Read, 8, false))
                 {
                     byte[] newLine = null;
-                    Byte[] txtBuffer = new UTF8Encoding(true).GetBytes("This is to test the OpenWrite method.");
-                    int totalWrite = 0;
 
-                    foreach (object o in contents)
+                    foreach (string line in contents)
                     {
-                        string line = (string)o;
                         string[] items = line.Split('=');
                         if (1 < items.Length)
                         {
@@ -568,7 +556,7 @@ namespace Intuit.SYBEVAN.DataHelper.CFScan
                         {
                             newLine = new UTF8Encoding(true).GetBytes(line + "\r\n");
                         }
-                        fs.Write(newLine, 0, newLine.Length); totalWrite += newLine.Length;
+                        fs.Write(newLine, 0, newLine.Length);
                     }
                 }
             }
