@@ -1,7 +1,5 @@
 using System;
-using System.Threading;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using NetworkRepairCoreUtil;
 using System.Net.NetworkInformation;
 using SharedTypeForFDAndNRT;
@@ -287,15 +285,14 @@ namespace NetworkRepairCore
 					// Reverse DNS check
 					if (HostName.Length > 0)
 					{
-						bool bReverseLookuSuceeded = false;
-						bReverseLookuSuceeded = m_QBConn.ReverseLookup(HostName);
-						if (bReverseLookuSuceeded == false)
+						bool bReverseLookupSucceeded = m_QBConn.ReverseLookup(HostName);
+						if (bReverseLookupSucceeded == false)
 						{
 							// Reverse lookup of the machine's own name can fail; a name matching
 							// the local host still counts as a success.
-							bReverseLookuSuceeded = IsLocalMachine(HostName);
+							bReverseLookupSucceeded = IsLocalMachine(HostName);
 						}
-						m_ConnStatus.ReverseIPLookup = bReverseLookuSuceeded;
+						m_ConnStatus.ReverseIPLookup = bReverseLookupSucceeded;
 					}
 					
 					// Each UpdateStatusMessage returns true only when the server manager call has
